@@ -643,7 +643,6 @@ namespace Pegasus.Client.Modules.AppBase
                     GlobalSettings.SecurityService.AddAuditEvent(AuditEventId.BlankMeasurementDone, AuditEventCategory.InstrumentOperations, AuditEventSeverity.High, categories, logDescription, Guid.NewGuid(), "Blank");
                     UpdateExperimentWithMeasurementData(true, progressEvent.Measurement);
 
-                    OnUpdateExperimentWithMeasurementData?.Invoke(CurrentMeasurementTo, true);
                     AnalysisAlertEvent.Set();
                     break;
                 case WorkflowState.Failed:

@@ -13,6 +13,15 @@ namespace Pegasus.Client.Modules.AppBase
     {
         #region Public Methods and Operators
 
+        /// <summary>
+        /// Runs the action on the UI thread and returns when it is done; the client core holds the
+        /// logic.
+        /// </summary>
+        public static void RunOnUI(Action action)
+        {
+            Pegasus.Client.Core.Infrastructure.Extensions.RunOnUI(action);
+        }
+
         public static void SetHeaderStateForApp(this MeasureHeaderViewModel headerView, string applicationType)
         {
             // The location starts from the cuvette setting. The diagnostics checks below override
