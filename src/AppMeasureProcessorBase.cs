@@ -642,7 +642,6 @@ namespace Pegasus.Client.Modules.AppBase
                     var logDescription = "Blank measurement completed.";
                     GlobalSettings.SecurityService.AddAuditEvent(AuditEventId.BlankMeasurementDone, AuditEventCategory.InstrumentOperations, AuditEventSeverity.High, categories, logDescription, Guid.NewGuid(), "Blank");
                     UpdateExperimentWithMeasurementData(true, progressEvent.Measurement);
-
                     AnalysisAlertEvent.Set();
                     break;
                 case WorkflowState.Failed:
