@@ -98,11 +98,11 @@ namespace Example
 
             _output.WriteLine("dsDNA screen example; stand-ins: instrument, engines, security, dialogs. Type help for the commands.");
             string line;
-            while ((line = Console.ReadLine()) != null)
+            while (Prompt() && (line = Console.ReadLine()) != null)
             {
                 if (Console.IsInputRedirected)
                 {
-                    _output.WriteLine("> " + line);
+                    _output.WriteLine(line);
                 }
 
                 var words = line.Trim().Split(new[] { ' ' }, 2, StringSplitOptions.RemoveEmptyEntries);
@@ -258,9 +258,15 @@ namespace Example
                     _security.SetPolicy("options ForceSignHistory", on);
                     break;
                 default:
-                    _output.WriteLine("  unknown command; type help");
+                    _output.WriteLine($"  unknown command '{command}'; type help");
                     break;
             }
+        }
+
+        private static bool Prompt()
+        {
+            _output.Write("> ");
+            return true;
         }
 
         /// <summary>
