@@ -1,3 +1,5 @@
+// The host's part of the example: console stand-ins for what the WPF shell gives a screen (its
+// dialogs, its region navigation, the app type's report) and a service locator.
 using System;
 using System.Collections;
 using System.Collections.Generic;

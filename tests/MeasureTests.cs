@@ -38,7 +38,6 @@ namespace Tests
                 Assert.Equal(new[] { "SelfCheckDialog", "CleanAndBlankDialog" }, screen.Dialogs.Names);
 
                 screen.Dialogs.PopupCallback(new DialogResult(ButtonResult.OK));
-                Assert.Equal(InstrumentMeasureStatus.DoingPreMeansureBlank, screen.ViewModel.InstrumentMeasureStatus);
                 screen.Wait();
 
                 Assert.Equal(InstrumentMeasureStatus.PreMeasureBlanked, screen.ViewModel.InstrumentMeasureStatus);

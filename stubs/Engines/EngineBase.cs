@@ -22,7 +22,7 @@ namespace Stubs.Engines
         /// <summary>
         /// How long a service takes to answer.
         /// </summary>
-        public static TimeSpan Latency { get; set; } = TimeSpan.FromMilliseconds(100);
+        public static TimeSpan Latency { get; set; } = TimeSpan.FromMilliseconds(200);
 
         protected IEventAggregator EventAggregator { get; }
 
