@@ -191,10 +191,10 @@ namespace Example
                     _measureEngine.SetConnection(true, true);
                     break;
                 case "arm-up":
-                    _measureEngine.AskUser(InteractionType.ArmUp);
+                    _measureEngine.AskUser(InteractionType.LowerArm);
                     break;
                 case "arm-lowered":
-                    _measureEngine.AskUser(InteractionType.LowerArm);
+                    _measureEngine.AskUser(InteractionType.ArmLowered);
                     break;
                 case "rename":
                     Run(screen?.UpdateSampleCommand, argument);

@@ -125,7 +125,7 @@ namespace Pegasus.Client.Modules.AppBase
         // release the exit wait.
         if (result.Result == ButtonResult.Cancel)
         {
-          var message = string.Format("The signature for Experiment \"" + ExperimentName + "\" is cancelled.");
+          var message = "The signature for Experiment \"" + ExperimentName + "\" is cancelled.";
           var additionalInfo = new List<string>() { message, "", "" };
           GlobalSettings.SecurityService.AddAuditEvent(SecurityInterfaces.AuditEventId.ElectronicSignatureCancel, SecurityInterfaces.AuditEventCategory.ElectronicSignature,
             SecurityInterfaces.AuditEventSeverity.Low, additionalInfo, "", Guid.NewGuid(), "Signature");
@@ -155,7 +155,7 @@ namespace Pegasus.Client.Modules.AppBase
           {
             DialogService.ShowNotification(Strings.VerifySignedExperiment, Strings.SuccessfullySignedExperiment + ExperimentName);
           });
-          var message1 = string.Format("Experiment " + ExperimentName + ".");
+          var message1 = "Experiment " + ExperimentName + ".";
           var additionalInfo = new List<string>() { message1, message.Reason, "" };
           GlobalSettings.SecurityService.AddAuditEvent(SecurityInterfaces.AuditEventId.ExperimentSign, SecurityInterfaces.AuditEventCategory.ElectronicSignature,
             SecurityInterfaces.AuditEventSeverity.Low, additionalInfo, "", Guid.NewGuid(), "Signature");
@@ -163,7 +163,7 @@ namespace Pegasus.Client.Modules.AppBase
       }
       catch (Exception ex)
       {
-        var message1 = string.Format("Experiment " + ExperimentName + ".");
+        var message1 = "Experiment " + ExperimentName + ".";
         var additionalInfo = new List<string> { message1, message.Reason, "" };
         GlobalSettings.SecurityService.AddAuditEvent(SecurityInterfaces.AuditEventId.ExperimentSign, SecurityInterfaces.AuditEventCategory.ElectronicSignature,
           SecurityInterfaces.AuditEventSeverity.Low, additionalInfo, "", Guid.NewGuid(), "Signature");

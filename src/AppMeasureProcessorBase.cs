@@ -320,7 +320,7 @@ namespace Pegasus.Client.Modules.AppBase
                 var logMessage = "Blank measurement was deleted.";
                 List<string> categories = new List<string> { logMessage, String.Empty, "Blank" };
                 var logDescription = "Blank measurement was deleted.";
-                GlobalSettings.SecurityService.AddAuditEvent(AuditEventId.MeasurementStart, AuditEventCategory.InstrumentOperations, AuditEventSeverity.High, categories, logDescription, Guid.NewGuid(), "Blank");
+                GlobalSettings.SecurityService.AddAuditEvent(AuditEventId.Object_Deleted, AuditEventCategory.InstrumentOperations, AuditEventSeverity.High, categories, logDescription, Guid.NewGuid(), "Blank");
             }
             EventAggregator.GetEvent<PubSubEvent<IBlankDeleteEvent>>().Unsubscribe(HandleBlankDeleteEventEvent);
         }
@@ -384,10 +384,10 @@ namespace Pegasus.Client.Modules.AppBase
             {
                 if (ConcreteViewModel.ApplicationType == "DiagnosticsIntensityCheck" ||
                     ConcreteViewModel.ApplicationType == "DiagnosticsCamera" &&
-                    MeasurementTOs.Count > 0)
+                    newMeasurementTOs.Count > 0)
                 {
                     // Intensity screen and camera screen should be saved only the last one measurement
-                    newMeasurementTOs = new List<MeasurementTO> { MeasurementTOs.Last() };
+                    newMeasurementTOs = new List<MeasurementTO> { newMeasurementTOs.Last() };
                 }
             }
 
@@ -682,11 +682,11 @@ namespace Pegasus.Client.Modules.AppBase
 
                         // Relies on UpdateExperimentWithMeasurementData having set
                         // CurrentSpectralData. If the measurement returned no rows, the previous
-                        // sample's name is used.
-                        Logger.LogInformation("Sample measure completed sample name: " + CurrentSpectralData.SampleName);
-                        var logMessage = this.CurrentSpectralData.SampleName + ".";
-                        List<string> categories = new List<string> { logMessage, String.Empty, CurrentSpectralData.SampleName };
-                        var logDescription = "Measurement sample \"" + CurrentSpectralData.SampleName + "\" was completed.";
+                        // sample's name is used, or none when there is no previous row.
+                        Logger.LogInformation("Sample measure completed sample name: " + CurrentSpectralData?.SampleName);
+                        var logMessage = this.CurrentSpectralData?.SampleName + ".";
+                        List<string> categories = new List<string> { logMessage, String.Empty, CurrentSpectralData?.SampleName };
+                        var logDescription = "Measurement sample \"" + CurrentSpectralData?.SampleName + "\" was completed.";
                         GlobalSettings.SecurityService.AddAuditEvent(AuditEventId.MeasurementDone, AuditEventCategory.InstrumentOperations, AuditEventSeverity.High, categories, logDescription, Guid.NewGuid(), "Measurement");
                         AnalysisAlertEvent.Set();
                         break;
@@ -951,7 +951,7 @@ namespace Pegasus.Client.Modules.AppBase
                     var troubleshooter = new ServicesTroubleshooter();
                     while (true)
                     {
-                        troubleshooter.CheckAndTryFixingAsync();
+                        troubleshooter.CheckAndTryFixingAsync().Wait();
 
                         if (troubleshooter.ServicesChecker.IsPassed)
                             break;
@@ -971,7 +971,7 @@ namespace Pegasus.Client.Modules.AppBase
 
         protected virtual void HandleWorkflowUserInteractionEvent(NanoDropQC.Common.Contracts.InstrumentEngine.IWorkflowUserInteractionEvent userInteractionEvent)
         {
-            if (userInteractionEvent.WorkflowUserInteraction.InteractionType != InteractionType.LowerArm)
+            if (userInteractionEvent.WorkflowUserInteraction.InteractionType == InteractionType.LowerArm)
             {
                 DialogService.ShowLowerArmDialogAsync();
             }

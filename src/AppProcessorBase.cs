@@ -295,8 +295,8 @@ namespace Pegasus.Client.Modules.AppBase
 
                 // For intensity checks and camera diagnostics only the last non-blank record is
                 // printed, as several records share one transfer id.
-                if (ConcreteViewModel.ApplicationType == "DiagnosticsIntensityCheck" ||
-                    (ConcreteViewModel.ApplicationType == "DiagnosticsCamera" && printTOList.Count > 0))
+                if ((ConcreteViewModel.ApplicationType == "DiagnosticsIntensityCheck" ||
+                    ConcreteViewModel.ApplicationType == "DiagnosticsCamera") && printTOList.Count > 0)
                 {
                     // intensity check contains multiple records with same transferid print last one only
                     MeasurementTO lastPrintTO = printTOList.Last();
@@ -422,7 +422,7 @@ namespace Pegasus.Client.Modules.AppBase
                         ShowSignDialogAndReturn();
                     });
 
-                    string message1 = string.Format($"Experiment export " + ExperimentName + " was signed.");
+                    string message1 = "Experiment export " + ExperimentName + " was signed.";
                     List<string> audtiInfo = new List<string>() { message1, message.Reason, string.Empty };
                     GlobalSettings.SecurityService.AddAuditEvent(
                         AuditEventId.Record_Signed,
@@ -574,13 +574,13 @@ namespace Pegasus.Client.Modules.AppBase
         {
             if (sampleDeleteEvent.IsDone == true)
             {
-                // One audit entry is written and one sign attempt is started per deleted sample,
-                // so deleting three samples can queue three sign calls.
+                // One audit entry is written per deleted sample, and one sign attempt for the
+                // whole delete.
                 foreach (var item in selectedListToDelete)
                 {
-                    string experimentName = string.Format($"Experiment " + ExperimentName);
+                    string experimentName = "Experiment " + ExperimentName;
                     List<string> audtiInfo = new List<string>() { experimentName, string.Empty, item.SampleName };
-                    string eventSummary = string.Format($"\"" + item.SampleName + "\" was deleted from experiment " + ExperimentName + ".");
+                    string eventSummary = "\"" + item.SampleName + "\" was deleted from experiment " + ExperimentName + ".";
                     GlobalSettings.SecurityService.AddAuditEvent(
                         AuditEventId.Object_Deleted,
                         AuditEventCategory.Measurement,
@@ -589,8 +589,8 @@ namespace Pegasus.Client.Modules.AppBase
                         eventSummary,
                         Guid.NewGuid(),
                         "Measurement");
-                    SignExperimentAfterUpdate();
                 }
+                SignExperimentAfterUpdate();
             }
             // The handler detaches after any delete event, done or not, so it handles one delete
             // at a time.
@@ -645,9 +645,9 @@ namespace Pegasus.Client.Modules.AppBase
         {
             if (experimentNameUpdateEvent.IsDone == true)
             {
-                string experimentName = string.Format($"Experiment name changed from \"" + experimentNameUpdateEvent.OldName + "\"" + "  to " + "\"" + experimentNameUpdateEvent.NewName + "\".");
+                string experimentName = "Experiment name changed from \"" + experimentNameUpdateEvent.OldName + "\"" + "  to " + "\"" + experimentNameUpdateEvent.NewName + "\".";
                 List<string> audtiInfo = new List<string>() { experimentName, string.Empty, experimentNameUpdateEvent.NewName };
-                string eventSummary = string.Format($"Experiment name changed from" + "\" " + experimentNameUpdateEvent.OldName + "\"" + "  to " + "\"" + experimentNameUpdateEvent.NewName + "\".");
+                string eventSummary = "Experiment name changed from" + "\" " + experimentNameUpdateEvent.OldName + "\"" + "  to " + "\"" + experimentNameUpdateEvent.NewName + "\".";
                 GlobalSettings.SecurityService.AddAuditEvent(
                     AuditEventId.Action_Performed,
                     AuditEventCategory.Measurement,

@@ -36,7 +36,11 @@ namespace Pegasus.Client.Modules.AppBase
                 // Takes the first embedded resource whose name contains "ErrorMapping". If none
                 // exists, indexing [0] throws and the catch below leaves the map empty.
                 var errorMappingFilePath = typeof(ErrorManager).Assembly.GetManifestResourceNames().Where(x => x.Contains("ErrorMapping")).ToList()[0];
-                var xml = XDocument.Load(typeof(ErrorManager).Assembly.GetManifestResourceStream(errorMappingFilePath));
+                XDocument xml;
+                using (var stream = typeof(ErrorManager).Assembly.GetManifestResourceStream(errorMappingFilePath))
+                {
+                    xml = XDocument.Load(stream);
+                }
                 foreach (var item in xml.Descendants("Error"))
                 {
                     // The first attribute of each Error element is the code and the last is the

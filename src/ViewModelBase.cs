@@ -220,10 +220,8 @@ namespace Pegasus.Client.Modules.AppBase
 
             // When blanks and samples are selected together, the blank rows are left out so the
             // sample spectra are shown. If only blanks or only samples are selected, every
-            // selected row is used. The test compares with the literal "Blank", but the filter
-            // uses the localized Strings.strBlank; they match only when that resource is the same
-            // text.
-            if (SelectedSpectralDataList.Any(i => i.SampleName == "Blank") && SelectedSpectralDataList.Any(i => i.SampleName != "Blank"))
+            // selected row is used.
+            if (SelectedSpectralDataList.Any(i => i.SampleName == Strings.strBlank) && SelectedSpectralDataList.Any(i => i.SampleName != Strings.strBlank))
             {
                 ((SpectralView) ChartViewModel).SelectedSpectralRowIds = SelectedSpectralDataList
                         .Where(i => i.SampleName != Strings.strBlank)

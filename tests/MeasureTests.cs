@@ -323,11 +323,12 @@ namespace Tests
                 var closed = new List<string>();
                 screen.Events.GetEvent<PopupLayerCloseEvent>().Subscribe(closed.Add);
 
-                screen.Measure.AskUser(InteractionType.ArmUp);
+                screen.Measure.AskUser(InteractionType.LowerArm);
                 screen.Wait();
                 Assert.Equal("LowerArmDialog", screen.Dialogs.Names.Last());
+                Assert.Empty(closed);
 
-                screen.Measure.AskUser(InteractionType.LowerArm);
+                screen.Measure.AskUser(InteractionType.ArmLowered);
                 screen.Wait();
                 Assert.Equal(new[] { "LowerArmDialog" }, closed);
             }

@@ -94,11 +94,11 @@ namespace Pegasus.Common.Contracts.MeasureEngine
     }
 
     /// <summary>
-    /// What a workflow asks of the user: ArmUp while it needs the arm down, LowerArm once it is.
+    /// What a workflow asks of the user: LowerArm while it needs the arm down, ArmLowered once it is.
     /// </summary>
     public enum InteractionType
     {
-        ArmUp,
+        ArmLowered,
         LowerArm
     }
 }
