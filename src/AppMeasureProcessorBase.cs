@@ -382,8 +382,8 @@ namespace Pegasus.Client.Modules.AppBase
             var newMeasurementTOs = MeasurementTOs.Where(i => i.MeasurementType != "Blank").ToList();
             if (ConcreteViewModel.ApplicationMajorType == "Diagnostics")
             {
-                if (ConcreteViewModel.ApplicationType == "DiagnosticsIntensityCheck" ||
-                    ConcreteViewModel.ApplicationType == "DiagnosticsCamera" &&
+                if ((ConcreteViewModel.ApplicationType == "DiagnosticsIntensityCheck" ||
+                    ConcreteViewModel.ApplicationType == "DiagnosticsCamera") &&
                     newMeasurementTOs.Count > 0)
                 {
                     // Intensity screen and camera screen should be saved only the last one measurement
@@ -501,8 +501,8 @@ namespace Pegasus.Client.Modules.AppBase
                 // For diagnostics, only sample measurements are kept. Intensity and camera screens
                 // print only the last one.
                 newMeasurementTOs = MeasurementTOs.Where(i => i.MeasurementType != "Blank").ToList();
-                if (ConcreteViewModel.ApplicationType == "DiagnosticsIntensityCheck" ||
-                    ConcreteViewModel.ApplicationType == "DiagnosticsCamera" &&
+                if ((ConcreteViewModel.ApplicationType == "DiagnosticsIntensityCheck" ||
+                    ConcreteViewModel.ApplicationType == "DiagnosticsCamera") &&
                     newMeasurementTOs.Count > 0)
                 {
                     MeasurementTO item = newMeasurementTOs.Last();
