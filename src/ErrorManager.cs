@@ -46,11 +46,11 @@ namespace Pegasus.Client.Modules.AppBase
                     // The first attribute of each Error element is the code and the last is the
                     // resource key. Attribute order in the XML matters. An element with a single
                     // attribute maps the value to itself.
-                    var first1 = item.FirstAttribute.Value;
-                    var last1 = item.LastAttribute.Value;
+                    var code = item.FirstAttribute.Value;
+                    var resourceKey = item.LastAttribute.Value;
                     // A duplicate code throws and ends the load at that point. Entries read before
                     // it stay in the map.
-                    dicError.Add(first1, last1);
+                    dicError.Add(code, resourceKey);
                 }
             }
             catch

@@ -177,14 +177,14 @@ namespace Pegasus.Client.Modules.AppBase
                 axisRawIntensity.GetData(out double[] doublesAbs);
                 // StandardIndex must lie within both axes, or indexing throws. The full axes go
                 // into the out lists, and only this standard's pair is returned.
-                var ccc = doublesConc[spectralData.StandardIndex];
-                var aaa = doublesAbs[spectralData.StandardIndex];
+                var concentration = doublesConc[spectralData.StandardIndex];
+                var absorbance = doublesAbs[spectralData.StandardIndex];
                 concentrationList.AddRange(doublesConc);
                 absorbanceList.AddRange(doublesAbs);
                 // Results are rounded to 3 decimals in the order concentration, then absorbance.
                 // For example 1.23456 becomes 1.235.
-                items.Add(Math.Round(ccc, 3));
-                items.Add(Math.Round(aaa, 3));
+                items.Add(Math.Round(concentration, 3));
+                items.Add(Math.Round(absorbance, 3));
             }
 
             return items;
@@ -225,12 +225,12 @@ namespace Pegasus.Client.Modules.AppBase
                 data.GetAxisByType(DimensionTypes.RawIntensity, out var axisRawIntensity);
                 axisConcentration.GetData(out double[] doublesConc);
                 axisRawIntensity.GetData(out double[] doublesAbs);
-                var ccc = doublesConc[customSpectralData.StandardIndex];
-                var aaa = doublesAbs[customSpectralData.StandardIndex];
+                var concentration = doublesConc[customSpectralData.StandardIndex];
+                var absorbance = doublesAbs[customSpectralData.StandardIndex];
                 concentrationList.AddRange(doublesConc);
                 absorbanceList.AddRange(doublesAbs);
-                items.Add(Math.Round(ccc, 3));
-                items.Add(Math.Round(aaa, 3));
+                items.Add(Math.Round(concentration, 3));
+                items.Add(Math.Round(absorbance, 3));
             }
 
             return items;
@@ -297,8 +297,6 @@ namespace Pegasus.Client.Modules.AppBase
       /// </summary>
       public static bool IsValidWavelengths(this ObservableCollection<WavelengthContainer> containers, string applicationType)
       {
-        var flag = true;
-
         Predicate<double> validWl;
         // Unlike ToValueList, "ProteinsAndLabels" has its own case here, with a range of 220 to
         // 850.
@@ -345,7 +343,7 @@ namespace Pegasus.Client.Modules.AppBase
           }
         }
 
-        return flag;
+        return true;
       }
     }
     #endregion
