@@ -75,7 +75,7 @@ namespace Pegasus.Client.Modules.AppBase
       // Names are built as "{type}{History|Measure}Processor". For example, type "ProteinBCA"
       // measuring gives "ProteinBCAMeasureProcessor". The major-type name is the fallback for app
       // types with no processor of their own.
-      var appProcessorName = (viewModel.IsFromHistory ? viewModel.ApplicationMajorType + "History" : viewModel.ApplicationMajorType + "Measure") + "Processor";
+      var majorTypeProcessorName = (viewModel.IsFromHistory ? viewModel.ApplicationMajorType + "History" : viewModel.ApplicationMajorType + "Measure") + "Processor";
       var processorName = (viewModel.IsFromHistory ? viewModel.ApplicationType + "History" : viewModel.ApplicationType + "Measure") + "Processor";
       // The specific type is looked up before the major type, in the cache and again among the
       // creators, so a dedicated processor always wins over the shared one.
@@ -85,9 +85,9 @@ namespace Pegasus.Client.Modules.AppBase
         return processorEntity;
       }
 
-      if (Processors.TryGetValue(appProcessorName, out processorEntity))
+      if (Processors.TryGetValue(majorTypeProcessorName, out processorEntity))
       {
-        Logger.LogDebug(appProcessorName + " exists, return it.");
+        Logger.LogDebug(majorTypeProcessorName + " exists, return it.");
         return processorEntity;
       }
 
@@ -95,7 +95,7 @@ namespace Pegasus.Client.Modules.AppBase
       // The specific name is checked first here as well. If the major-type creator matches,
       // selectedProcessorName still holds the specific name, so the instance is cached under that
       // name.
-      if (!ProcessorCreators.TryGetValue(processorName, out var processorCtor) && !ProcessorCreators.TryGetValue(appProcessorName, out processorCtor))
+      if (!ProcessorCreators.TryGetValue(processorName, out var processorCtor) && !ProcessorCreators.TryGetValue(majorTypeProcessorName, out processorCtor))
       {
         // Type names are compared without case and only within the view model's own assembly. The
         // first match wins if two types differ only by case.
@@ -104,14 +104,14 @@ namespace Pegasus.Client.Modules.AppBase
         if (processorType == null)
         {
           processorType = viewModel.GetType().Assembly.GetTypes().FirstOrDefault(
-                        i => (i.Name.ToUpper() == appProcessorName.ToUpper()));
+                        i => (i.Name.ToUpper() == majorTypeProcessorName.ToUpper()));
           if (processorType == null)
           {
             // Thrown when neither name matches a registered creator or a type in the assembly.
             throw new Exception("Can not find the processor for " + viewModel.ApplicationType);
           }
 
-          selectedProcessorName = appProcessorName;
+          selectedProcessorName = majorTypeProcessorName;
         }
 
         Logger.LogDebug("processor " + processorType.FullName + " found.");
