@@ -371,13 +371,13 @@ namespace Pegasus.Client.Modules.AppBase
 
             if (result.Result == ButtonResult.Cancel)
             {
-                string message = string.Format($"The signature for expertment {ExperimentId} is cancelled.");
-                List<string> audtiInfo = new List<string>() { message, string.Empty, string.Empty };
+                string message = $"The signature for expertment {ExperimentId} is cancelled.";
+                List<string> auditInfo = new List<string>() { message, string.Empty, string.Empty };
                 GlobalSettings.SecurityService.AddAuditEvent(
                     AuditEventId.Action_Performed,
                     AuditEventCategory.E_SignatureInternal,
                     AuditEventSeverity.Information,
-                    audtiInfo,
+                    auditInfo,
                     string.Empty,
                     Guid.NewGuid(),
                     "Signature");
@@ -387,23 +387,23 @@ namespace Pegasus.Client.Modules.AppBase
         /// <summary>
         /// Sign Experiment
         /// </summary>
-        /// <param name="ExperimentId">ExperimentId to sign</param>
-        /// <param name="Signer">Signer name</param>
-        /// <param name="Reason">Reason for Signing</param>
-        private void SignData(Guid ExperimentId, string Signer, string Reason)
+        /// <param name="experimentId">ExperimentId to sign</param>
+        /// <param name="signer">Signer name</param>
+        /// <param name="reason">Reason for Signing</param>
+        private void SignData(Guid experimentId, string signer, string reason)
         {
-            SignatureEngineClient.SignExperiment(ExperimentId, Signer, Reason);
+            SignatureEngineClient.SignExperiment(experimentId, signer, reason);
             // The export-event handler is attached only after the sign request has been sent, and
-            // each call adds another subscription; Handle removes it in its finally block, so each
-            // handler call detaches it.
-            EventAggregator.GetEvent<PubSubEvent<IExperimentExportEvent>>().Subscribe(Handle);
+            // each call adds another subscription; HandleExperimentExportEvent removes it in its
+            // finally block, so each handler call detaches it.
+            EventAggregator.GetEvent<PubSubEvent<IExperimentExportEvent>>().Subscribe(HandleExperimentExportEvent);
         }
 
         /// <summary>
         /// Handles Experiment Export message.
         /// </summary>
         /// <param name="message">Message from DataEngine</param>
-        private void Handle(IExperimentExportEvent message)
+        private void HandleExperimentExportEvent(IExperimentExportEvent message)
         {
             try
             {
@@ -422,13 +422,13 @@ namespace Pegasus.Client.Modules.AppBase
                         ShowSignDialogAndReturn();
                     });
 
-                    string message1 = "Experiment export " + ExperimentName + " was signed.";
-                    List<string> audtiInfo = new List<string>() { message1, message.Reason, string.Empty };
+                    string auditMessage = "Experiment export " + ExperimentName + " was signed.";
+                    List<string> auditInfo = new List<string>() { auditMessage, message.Reason, string.Empty };
                     GlobalSettings.SecurityService.AddAuditEvent(
                         AuditEventId.Record_Signed,
                         AuditEventCategory.E_SignatureInternal,
                         AuditEventSeverity.Information,
-                        audtiInfo,
+                        auditInfo,
                         string.Empty,
                         Guid.NewGuid(),
                         "Signature");
@@ -438,13 +438,13 @@ namespace Pegasus.Client.Modules.AppBase
             {
                 // Only an exception reaches this audit; a message with IsSucceeded false leaves no
                 // audit entry.
-                string message1 = string.Format($"Experiment export signned failed.");
-                List<string> audtiInfo = new List<string>() { message1, message.Reason, string.Empty };
+                string auditMessage = "Experiment export signned failed.";
+                List<string> auditInfo = new List<string>() { auditMessage, message.Reason, string.Empty };
                 GlobalSettings.SecurityService.AddAuditEvent(
                 AuditEventId.Signed_Failed,
                 AuditEventCategory.E_SignatureInternal,
                 AuditEventSeverity.Information,
-                audtiInfo,
+                auditInfo,
                 string.Empty,
                 Guid.NewGuid(),
                 "Signature");
@@ -453,7 +453,7 @@ namespace Pegasus.Client.Modules.AppBase
             {
                 // The finally block detaches the handler whether or not the signature succeeded,
                 // so a later export signature needs a fresh subscription in SignData.
-                EventAggregator.GetEvent<PubSubEvent<IExperimentExportEvent>>().Unsubscribe(Handle);
+                EventAggregator.GetEvent<PubSubEvent<IExperimentExportEvent>>().Unsubscribe(HandleExperimentExportEvent);
             }
         }
 
@@ -541,7 +541,7 @@ namespace Pegasus.Client.Modules.AppBase
 
             // The selection is copied because it changes once items leave SpectralDataList; the
             // handler reads this copy when the delete event arrives.
-            selectedListToDelete = ViewModel.SelectedSpectralDataList.Select(i => i).ToList();
+            selectedListToDelete = ViewModel.SelectedSpectralDataList.ToList();
 
             // Only history experiments are marked changed; live data is not.
             if (ViewModel.IsFromHistory)
@@ -579,13 +579,13 @@ namespace Pegasus.Client.Modules.AppBase
                 foreach (var item in selectedListToDelete)
                 {
                     string experimentName = "Experiment " + ExperimentName;
-                    List<string> audtiInfo = new List<string>() { experimentName, string.Empty, item.SampleName };
+                    List<string> auditInfo = new List<string>() { experimentName, string.Empty, item.SampleName };
                     string eventSummary = "\"" + item.SampleName + "\" was deleted from experiment " + ExperimentName + ".";
                     GlobalSettings.SecurityService.AddAuditEvent(
                         AuditEventId.Object_Deleted,
                         AuditEventCategory.Measurement,
                         AuditEventSeverity.Information,
-                        audtiInfo,
+                        auditInfo,
                         eventSummary,
                         Guid.NewGuid(),
                         "Measurement");
@@ -646,13 +646,13 @@ namespace Pegasus.Client.Modules.AppBase
             if (experimentNameUpdateEvent.IsDone == true)
             {
                 string experimentName = "Experiment name changed from \"" + experimentNameUpdateEvent.OldName + "\"" + "  to " + "\"" + experimentNameUpdateEvent.NewName + "\".";
-                List<string> audtiInfo = new List<string>() { experimentName, string.Empty, experimentNameUpdateEvent.NewName };
+                List<string> auditInfo = new List<string>() { experimentName, string.Empty, experimentNameUpdateEvent.NewName };
                 string eventSummary = "Experiment name changed from" + "\" " + experimentNameUpdateEvent.OldName + "\"" + "  to " + "\"" + experimentNameUpdateEvent.NewName + "\".";
                 GlobalSettings.SecurityService.AddAuditEvent(
                     AuditEventId.Action_Performed,
                     AuditEventCategory.Measurement,
                     AuditEventSeverity.Information,
-                    audtiInfo,
+                    auditInfo,
                     eventSummary,
                     Guid.NewGuid(),
                     "Experiment");
@@ -670,18 +670,18 @@ namespace Pegasus.Client.Modules.AppBase
         /// <summary>
         /// Remove selected MeasurementTOs from deleted list
         /// </summary>
-        /// <param name="seleSpectralDataInfos">The seleSpectralDataInfos.</param>
-        private void RemoveSelectedMeasurementTOs(List<T> seleSpectralDataInfos)
+        /// <param name="selectedSpectralDataInfos">The selectedSpectralDataInfos.</param>
+        private void RemoveSelectedMeasurementTOs(List<T> selectedSpectralDataInfos)
         {
             // A null or empty list is a no-op.
-            if (seleSpectralDataInfos == null || !seleSpectralDataInfos.Any())
+            if (selectedSpectralDataInfos == null || !selectedSpectralDataInfos.Any())
             {
                 return;
             }
 
             // The Id list is rebuilt for every MeasurementTO; with n samples and m selections this
             // is n×m comparisons.
-            MeasurementTOs.RemoveAll(delegate (MeasurementTO m) { return seleSpectralDataInfos.Select(i => i.Id).Contains(m.Id); });
+            MeasurementTOs.RemoveAll(delegate (MeasurementTO m) { return selectedSpectralDataInfos.Select(i => i.Id).Contains(m.Id); });
         }
 
         /// <summary>
@@ -745,13 +745,13 @@ namespace Pegasus.Client.Modules.AppBase
             if (sampleNameUpdateEvent.IsDone == true)
             {
                 string experimentName = "The experiment " + "\"" + ExperimentName + "\"" + " was modified.\n The data " + "\"" + sampleNameUpdateEvent.OldName + "\"" + " changed to " + "\"" + sampleNameUpdateEvent.NewName + " \"";
-                List<string> audtiInfo = new List<string>() { experimentName, string.Empty, sampleNameUpdateEvent.NewName };
+                List<string> auditInfo = new List<string>() { experimentName, string.Empty, sampleNameUpdateEvent.NewName };
                 string eventSummary = "The experiment " + "\"" + ExperimentName + "\"" + " was modified.\n The data " + "\"" + sampleNameUpdateEvent.OldName + "\"" + " changed to " + "\"" + sampleNameUpdateEvent.NewName + " \"";
                 GlobalSettings.SecurityService.AddAuditEvent(
                     AuditEventId.Action_Performed,
                     AuditEventCategory.Measurement,
                     AuditEventSeverity.Information,
-                    audtiInfo,
+                    auditInfo,
                     eventSummary,
                     Guid.NewGuid(),
                     "Measurement");
