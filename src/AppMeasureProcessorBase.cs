@@ -297,7 +297,7 @@ namespace Pegasus.Client.Modules.AppBase
                 {
                     // Subscribed before DeleteBlank is called so its completion event cannot be
                     // missed. The handler removes itself.
-                    EventAggregator.GetEvent<PubSubEvent<IBlankDeleteEvent>>().Subscribe(HandleBlankDeleteEventEvent);
+                    EventAggregator.GetEvent<PubSubEvent<IBlankDeleteEvent>>().Subscribe(HandleBlankDeleteEvent);
                     DataEngineClient.DeleteBlank(this.ExperimentId);
                 }
             }
@@ -313,16 +313,16 @@ namespace Pegasus.Client.Modules.AppBase
         /// The audit entry is written only when deletion reports done. The handler unsubscribes
         /// either way, so it runs for a single delete.
         /// </summary>
-        private void HandleBlankDeleteEventEvent(IBlankDeleteEvent obj)
+        private void HandleBlankDeleteEvent(IBlankDeleteEvent blankDeleteEvent)
         {
-            if (obj.IsDone)
+            if (blankDeleteEvent.IsDone)
             {
                 var logMessage = "Blank measurement was deleted.";
                 List<string> categories = new List<string> { logMessage, String.Empty, "Blank" };
                 var logDescription = "Blank measurement was deleted.";
                 GlobalSettings.SecurityService.AddAuditEvent(AuditEventId.Object_Deleted, AuditEventCategory.InstrumentOperations, AuditEventSeverity.High, categories, logDescription, Guid.NewGuid(), "Blank");
             }
-            EventAggregator.GetEvent<PubSubEvent<IBlankDeleteEvent>>().Unsubscribe(HandleBlankDeleteEventEvent);
+            EventAggregator.GetEvent<PubSubEvent<IBlankDeleteEvent>>().Unsubscribe(HandleBlankDeleteEvent);
         }
 
         /// <summary>
@@ -456,7 +456,7 @@ namespace Pegasus.Client.Modules.AppBase
             DataEngineClient.UpdateExperimentNameAndTags(experimentDetail); // For export only, the experiment name has to be changed and save back to DB at the same time
         }
 
-        private void HandleExperimentNameTagsUpdateEvent(IExperimentNameTagsUpdateEvent obj)
+        private void HandleExperimentNameTagsUpdateEvent(IExperimentNameTagsUpdateEvent experimentNameTagsUpdateEvent)
         {
             // Unsubscribes first, so one ExportData opens at most one dialog.
             EventAggregator.GetEvent<PubSubEvent<IExperimentNameTagsUpdateEvent>>().Unsubscribe(HandleExperimentNameTagsUpdateEvent);
@@ -511,9 +511,9 @@ namespace Pegasus.Client.Modules.AppBase
                 }
                 else if (ConcreteViewModel.ApplicationType == "DiagnosticsPV")
                 {
-                    foreach (var items in newMeasurementTOs)
+                    foreach (var measurementTo in newMeasurementTOs)
                     {
-                        items.ExperimentName = experimentName;
+                        measurementTo.ExperimentName = experimentName;
                     }
                 }
             }
@@ -735,13 +735,13 @@ namespace Pegasus.Client.Modules.AppBase
                 MeasurementTOs.Add(CurrentMeasurementTo);
             }
 
-            var cutMeasurementList = GetSpectralDataList(CurrentMeasurementTo);
+            var measuredSpectralDataList = GetSpectralDataList(CurrentMeasurementTo);
             // With no rows, CurrentSpectralData keeps its old value.
-            if (!cutMeasurementList.Any()) return;
+            if (!measuredSpectralDataList.Any()) return;
 
-            CurrentSpectralData = cutMeasurementList.First();
+            CurrentSpectralData = measuredSpectralDataList.First();
             // SpectralDataList is bound to the view, so rows are added on the UI thread.
-            Extensions.RunOnUI(() => { ViewModel.SpectralDataList.AddRange(cutMeasurementList); });
+            Extensions.RunOnUI(() => { ViewModel.SpectralDataList.AddRange(measuredSpectralDataList); });
         }
 
 		/// <summary>
