@@ -110,9 +110,9 @@ namespace Pegasus.Client.Modules.AppBase
     {
       // Signing goes ahead only when the dialog reports a passed verification; any other result,
       // including a missing key, is treated as not signed.
-      var votePassed = result.Parameters.TryGetValue("VerifyResult", out bool verify) && verify;
+      var verifyPassed = result.Parameters.TryGetValue("VerifyResult", out bool verifyResult) && verifyResult;
 
-      if (votePassed)
+      if (verifyPassed)
       {
         result.Parameters.TryGetValue("ReasonString", out string reason);
         result.Parameters.TryGetValue("Username", out string name);
@@ -138,14 +138,14 @@ namespace Pegasus.Client.Modules.AppBase
 
     private void SignExperiment(System.Guid id, string userName, string reason)
     {
-      // Subscribes only for the duration of one signing; Handle unsubscribes itself in its finally
-      // block, so each call to SignExperiment must pair with exactly one signed event or later
-      // events reach a stale handler.
-      EventAggregator.GetEvent<PubSubEvent<IExperimentSignedEvent>>().Subscribe(Handle);
+      // Subscribes only for the duration of one signing; HandleExperimentSignedEvent unsubscribes
+      // itself in its finally block, so each call to SignExperiment must pair with exactly one
+      // signed event or later events reach a stale handler.
+      EventAggregator.GetEvent<PubSubEvent<IExperimentSignedEvent>>().Subscribe(HandleExperimentSignedEvent);
       SignatureEngineClient.SignExperiment(SelectedExperiment.Id, userName, reason);
     }
 
-    private void Handle(IExperimentSignedEvent message)
+    private void HandleExperimentSignedEvent(IExperimentSignedEvent message)
     {
       try
       {
@@ -155,22 +155,22 @@ namespace Pegasus.Client.Modules.AppBase
           {
             DialogService.ShowNotification(Strings.VerifySignedExperiment, Strings.SuccessfullySignedExperiment + ExperimentName);
           });
-          var message1 = "Experiment " + ExperimentName + ".";
-          var additionalInfo = new List<string>() { message1, message.Reason, "" };
+          var auditMessage = "Experiment " + ExperimentName + ".";
+          var additionalInfo = new List<string>() { auditMessage, message.Reason, "" };
           GlobalSettings.SecurityService.AddAuditEvent(SecurityInterfaces.AuditEventId.ExperimentSign, SecurityInterfaces.AuditEventCategory.ElectronicSignature,
             SecurityInterfaces.AuditEventSeverity.Low, additionalInfo, "", Guid.NewGuid(), "Signature");
         }
       }
       catch (Exception ex)
       {
-        var message1 = "Experiment " + ExperimentName + ".";
-        var additionalInfo = new List<string> { message1, message.Reason, "" };
+        var auditMessage = "Experiment " + ExperimentName + ".";
+        var additionalInfo = new List<string> { auditMessage, message.Reason, "" };
         GlobalSettings.SecurityService.AddAuditEvent(SecurityInterfaces.AuditEventId.ExperimentSign, SecurityInterfaces.AuditEventCategory.ElectronicSignature,
           SecurityInterfaces.AuditEventSeverity.Low, additionalInfo, "", Guid.NewGuid(), "Signature");
       }
       finally
       {
-        EventAggregator.GetEvent<PubSubEvent<IExperimentSignedEvent>>().Unsubscribe(Handle);
+        EventAggregator.GetEvent<PubSubEvent<IExperimentSignedEvent>>().Unsubscribe(HandleExperimentSignedEvent);
         // Always released, whether signing succeeded, failed or threw, so navigation away cannot
         // wait forever on this path.
         _isAvaibleToExit = true;
@@ -181,11 +181,11 @@ namespace Pegasus.Client.Modules.AppBase
     {
       // Same one-shot pattern as signing: the verified-event handler removes itself once it has
       // shown the overview dialog.
-      EventAggregator.GetEvent<PubSubEvent<IExperimentVerifiedEvent>>().Subscribe(Handle);
+      EventAggregator.GetEvent<PubSubEvent<IExperimentVerifiedEvent>>().Subscribe(HandleExperimentVerifiedEvent);
       SignatureEngineClient.VerifyExperiment(SelectedExperiment.Id);
     }
 
-    private void Handle(IExperimentVerifiedEvent experimentVerifiedEvent)
+    private void HandleExperimentVerifiedEvent(IExperimentVerifiedEvent experimentVerifiedEvent)
     {
       if (experimentVerifiedEvent.IsSucceeded)
       {
@@ -241,7 +241,7 @@ namespace Pegasus.Client.Modules.AppBase
         });
       }
 
-      EventAggregator.GetEvent<PubSubEvent<IExperimentVerifiedEvent>>().Unsubscribe(Handle);
+      EventAggregator.GetEvent<PubSubEvent<IExperimentVerifiedEvent>>().Unsubscribe(HandleExperimentVerifiedEvent);
     }
 
     protected virtual void UpdateDataOnExperimentLoaded()
@@ -366,9 +366,8 @@ namespace Pegasus.Client.Modules.AppBase
         System.Threading.Thread.Sleep(20);
       }
 
-      var current = true;
       // Marks the region context so the view can be reused as a navigation target.
-      navigationContext.NavigationService.Region.Context = current;
+      navigationContext.NavigationService.Region.Context = true;
 
       UnsubscribeEvents();
       CleanUp();
