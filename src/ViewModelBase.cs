@@ -65,9 +65,8 @@ namespace Pegasus.Client.Modules.AppBase
             HeaderViewModel = new MeasureHeaderViewModel(EventAggregator, RegionManager);
             HeaderViewModel.UpdateExperimentNameCommand = new DelegateCommand<string>(UpdateExperimentName);
 
-            var chartViewModel = new SpectralDataViewModel<T>();
-            ((SpectralView)chartViewModel).SeriesSelectedCommand = new DelegateCommand<OxyPlot.Series.Series>(OnSeriesSelected);
-            ChartViewModel = chartViewModel;
+            ChartViewModel = new SpectralDataViewModel<T>();
+            ChartViewModel.SeriesSelectedCommand = new DelegateCommand<OxyPlot.Series.Series>(OnSeriesSelected);
 
             // Called from the base constructor, so an override runs before the derived constructor
             // body and cannot rely on fields that body sets.
@@ -126,10 +125,10 @@ namespace Pegasus.Client.Modules.AppBase
         {
             // The visibility lives on the chart view model, so this property raises its own change
             // notification instead of using SetProperty.
-            get => ((SpectralView) ChartViewModel).IsVisible;
+            get => ChartViewModel.IsVisible;
             set
             {
-                ((SpectralView)ChartViewModel).IsVisible = value;
+                ChartViewModel.IsVisible = value;
                 RaisePropertyChanged(nameof(ShowPlotView));
             }
         }
@@ -213,7 +212,7 @@ namespace Pegasus.Client.Modules.AppBase
 
             if (SelectedSpectralDataList.Count == 0)
             {
-                ((SpectralView) ChartViewModel).SelectedSpectralRowIds.Clear();
+                ChartViewModel.SelectedSpectralRowIds.Clear();
                 ChartViewModel.PopulateSeries();
                 return;
             }
@@ -223,14 +222,14 @@ namespace Pegasus.Client.Modules.AppBase
             // selected row is used.
             if (SelectedSpectralDataList.Any(i => i.SampleName == Strings.strBlank) && SelectedSpectralDataList.Any(i => i.SampleName != Strings.strBlank))
             {
-                ((SpectralView) ChartViewModel).SelectedSpectralRowIds = SelectedSpectralDataList
+                ChartViewModel.SelectedSpectralRowIds = SelectedSpectralDataList
                         .Where(i => i.SampleName != Strings.strBlank)
                         .Select(i => i.Id)
                         .ToList();
             }
             else
             {
-                ((SpectralView)ChartViewModel).SelectedSpectralRowIds = SelectedSpectralDataList.Select(i => i.Id).ToList();
+                ChartViewModel.SelectedSpectralRowIds = SelectedSpectralDataList.Select(i => i.Id).ToList();
             }
 
             ChartViewModel.PopulateSeries();
